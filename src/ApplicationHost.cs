@@ -145,10 +145,17 @@ namespace ValreLia.WebServer
 					_pathInfo = String.Empty;
 				}
 
-				// Maps the file path onto the application's physical folder by dropping the
-				// leading slash and switching to backslashes, since Path.Combine discards the base
-				// for a rooted second part.
-				_filePathTranslated = System.IO.Path.Combine(HostingEnvironment.ApplicationPhysicalPath, (_filePath.StartsWith("/") ? _filePath.Substring(1) : _filePath).Replace("/", "\\"));
+				_filePathTranslated = MapPath(_filePath);
+			}
+
+			/// <summary>
+			/// Maps a path onto the application's physical folder by dropping the leading slash and
+			/// switching to backslashes, since Path.Combine discards the base for a rooted second
+			/// part; Mono maps every path of the request through here.
+			/// </summary>
+			public override string MapPath(string virtualPath)
+			{
+				return System.IO.Path.Combine(HostingEnvironment.ApplicationPhysicalPath, (virtualPath.StartsWith("/") ? virtualPath.Substring(1) : virtualPath).Replace("/", "\\"));
 			}
 
 			/// <summary>
