@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.IO;
+using System.Linq;
 using System.Web;
 using System.Web.Hosting;
 using System.Reflection;
@@ -284,7 +285,16 @@ namespace ValreLia.WebServer
 
 			public override string GetKnownRequestHeader(int index)
 			{
-				return Request.Headers[(HttpRequestHeader)index];
+				return Request.Headers[GetKnownRequestHeaderName(index)];
+			}
+
+			/// <summary>
+			/// ASP.NET reads the headers it has no index for through this, not through
+			/// GetUnknownRequestHeader.
+			/// </summary>
+			public override string[][] GetUnknownRequestHeaders()
+			{
+				return Request.Headers.AllKeys.Where(name => GetKnownRequestHeaderIndex(name) < 0).Select(name => new[] { name, Request.Headers[name] }).ToArray();
 			}
 
 			public override string GetUnknownRequestHeader(string name)

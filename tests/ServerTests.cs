@@ -78,6 +78,12 @@ namespace ValreLia.WebServer.Tests
 		}
 
 		[Fact]
+		public void RequestHeadersReachPage()
+		{
+			Assert.Contains("|agent/1.0|custom value|", Send("GET /page.aspx HTTP/1.0\r\nUser-Agent: agent/1.0\r\nX-Custom: custom value\r\n\r\n"));
+		}
+
+		[Fact]
 		public void MalformedRequestGetsBadRequestAndServerGoesOn()
 		{
 			Assert.StartsWith("HTTP/1.0 400 Bad Request\r\n", Send("GARBAGE\r\n\r\n"));
