@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -51,7 +52,7 @@ namespace ValreLia.WebServer.Protocol
 		internal HttpRequest ReadRequest()
 		{
 			string requestLine = ReadLine();
-			var headerLines = new System.Collections.Generic.List<string>();
+			var headerLines = new List<string>();
 			for (string line = ReadLine(); line.Length > 0; line = ReadLine())
 				headerLines.Add(line);
 			var request = new HttpRequest(requestLine, headerLines);
