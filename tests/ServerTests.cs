@@ -9,36 +9,50 @@ using Xunit;
 namespace ValreLia.WebServer.Tests
 {
 	/// <summary>
-	/// Each test runs a real Server on a free loopback port over a site folder of its own.
+	/// One real Server on a free loopback port over a site folder of its own serves all the tests:
+	/// Mono can fail a request, or hang, when it creates an application domain while another one
+	/// unloads, so the tests start the application once and replace it only where a test means to.
 	/// </summary>
-	public sealed class ServerTests : IDisposable
+	public sealed class ServerTests : IClassFixture<ServerTests.Site>
 	{
-		private string _site = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-		private int _port;
-		private Server _server;
+		private Site _site;
 
-		public ServerTests()
+		public ServerTests(Site site)
 		{
-			Directory.CreateDirectory(Path.Combine(_site, "sub"));
-			File.WriteAllText(Path.Combine(_site, "page.aspx"), "<%@ Page Language=\"C#\" %><%= Request.QueryString[\"q\"] %>|<%= Request.Form[\"f\"] %>|<%= Request.FilePath %>|<%= Request.PathInfo %>|<%= Request.UserAgent %>|<%= Request.Headers[\"X-Custom\"] %>|<%= AppDomain.CurrentDomain.Id %>");
-			File.WriteAllText(Path.Combine(_site, "sub", "a.txt"), "static text");
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			_port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			_server = new Server(_port, "/", _site);
-			_server.Start();
+			_site = site;
 		}
 
-		public void Dispose()
+		public sealed class Site : IDisposable
 		{
-			_server.Stop();
-			Directory.Delete(_site, true);
+			private Server _server;
+
+			internal string Folder { get; private set; }
+			internal int Port { get; private set; }
+
+			public Site()
+			{
+				Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+				Directory.CreateDirectory(Path.Combine(Folder, "sub"));
+				File.WriteAllText(Path.Combine(Folder, "page.aspx"), "<%@ Page Language=\"C#\" %><%= Request.QueryString[\"q\"] %>|<%= Request.Form[\"f\"] %>|<%= Request.FilePath %>|<%= Request.PathInfo %>|<%= Request.UserAgent %>|<%= Request.Headers[\"X-Custom\"] %>|<%= AppDomain.CurrentDomain.Id %>");
+				File.WriteAllText(Path.Combine(Folder, "sub", "a.txt"), "static text");
+				var listener = new TcpListener(IPAddress.Loopback, 0);
+				listener.Start();
+				Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+				listener.Stop();
+				_server = new Server(Port, "/", Folder);
+				_server.Start();
+			}
+
+			public void Dispose()
+			{
+				_server.Stop();
+				Directory.Delete(Folder, true);
+			}
 		}
 
 		private string Send(string request)
 		{
-			using (var client = new TcpClient("127.0.0.1", _port) { ReceiveTimeout = 30000 })
+			using (var client = new TcpClient("127.0.0.1", _site.Port) { ReceiveTimeout = 30000 })
 			{
 				var stream = client.GetStream();
 				byte[] bytes = Encoding.ASCII.GetBytes(request);
@@ -95,7 +109,7 @@ namespace ValreLia.WebServer.Tests
 		public void RewrittenWebConfigIsServedByNewApplication()
 		{
 			string before = Send("GET /page.aspx HTTP/1.0\r\n\r\n");
-			File.WriteAllText(Path.Combine(_site, "web.config"), "<configuration />");
+			File.WriteAllText(Path.Combine(_site.Folder, "web.config"), "<configuration />");
 			for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(60); )
 			{
 				string after = Send("GET /page.aspx HTTP/1.0\r\n\r\n");
