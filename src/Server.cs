@@ -16,6 +16,7 @@ namespace ValreLia.WebServer
 		private string _virtualPath;
 		private string _physicalPath;
 		private TcpListener _listener;
+		private object _hostLock = new object();
 
 		internal Server(int port, string virtualPath, string physicalPath)
 		{
@@ -34,7 +35,8 @@ namespace ValreLia.WebServer
 		internal void Stop()
 		{
 			_listener.Stop();
-			ApplicationHost.CreateInstance(_virtualPath, _physicalPath).Shutdown();
+			lock (_hostLock)
+				ApplicationHost.CreateInstance(_virtualPath, _physicalPath).Shutdown();
 		}
 
 		private void Accept()
@@ -62,9 +64,14 @@ namespace ValreLia.WebServer
 				try
 				{
 					var request = connection.ReadRequest();
+					ApplicationHost host;
 					// Asked for each request, since ASP.NET replaces the application's domain when
-					// web.config changes and a host kept from before fails from then on.
-					response = ApplicationHost.CreateInstance(_virtualPath, _physicalPath).ProcessRequest(connection, request);
+					// web.config changes and a host kept from before fails from then on; asked one
+					// request at a time, since Mono's ApplicationManager is not thread-safe and
+					// requests asking at once would each start an application of their own.
+					lock (_hostLock)
+						host = ApplicationHost.CreateInstance(_virtualPath, _physicalPath);
+					response = host.ProcessRequest(connection, request);
 				}
 				catch (ProtocolViolationException)
 				{
