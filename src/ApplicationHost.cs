@@ -130,12 +130,17 @@ namespace ValreLia.WebServer
 				// it; the file name is passed on with the response.
 				_bodyTempFileName = System.IO.Path.GetTempFileName();
 
-				// Splits off path info only when a dot appears before the last slash, so
-				// "/a.aspx/extra" gives file path "/a.aspx" and path info "/extra"; "/dir/page"
-				// keeps the whole path as the file path.
-				int index = request.AbsolutePath.LastIndexOf('.');
-				int separatorIndex = request.AbsolutePath.LastIndexOf('/');
-				if (index >= 0 && index < separatorIndex)
+				// Splits off path info at the first slash after a dotted name that is not a folder,
+				// so "/a.aspx/extra/more" gives file path "/a.aspx" and path info "/extra/more";
+				// "/dir/page" and "/dir.v1/page" keep the whole path as the file path.
+				int index = request.AbsolutePath.IndexOf('.');
+				int separatorIndex = index < 0 ? -1 : request.AbsolutePath.IndexOf('/', index);
+				while (separatorIndex >= 0 && Directory.Exists(MapPath(request.AbsolutePath.Substring(0, separatorIndex))))
+				{
+					index = request.AbsolutePath.IndexOf('.', separatorIndex);
+					separatorIndex = index < 0 ? -1 : request.AbsolutePath.IndexOf('/', index);
+				}
+				if (separatorIndex >= 0)
 				{
 					_filePath = request.AbsolutePath.Substring(0, separatorIndex);
 					_pathInfo = request.AbsolutePath.Substring(separatorIndex);
@@ -150,13 +155,14 @@ namespace ValreLia.WebServer
 			}
 
 			/// <summary>
-			/// Maps a path onto the application's physical folder by dropping the leading slash and
-			/// switching to backslashes, since Path.Combine discards the base for a rooted second
-			/// part; Mono maps every path of the request through here.
+			/// Maps a path onto the application's physical folder by dropping the application's
+			/// virtual path and the slash after it and switching to backslashes, since Path.Combine
+			/// discards the base for a rooted second part; Mono maps every path of the request
+			/// through here.
 			/// </summary>
 			public override string MapPath(string virtualPath)
 			{
-				return System.IO.Path.Combine(HostingEnvironment.ApplicationPhysicalPath, (virtualPath.StartsWith("/") ? virtualPath.Substring(1) : virtualPath).Replace("/", "\\"));
+				return System.IO.Path.Combine(HostingEnvironment.ApplicationPhysicalPath, VirtualPathUtility.ToAppRelative(virtualPath).TrimStart('~', '/').Replace("/", "\\"));
 			}
 
 			/// <summary>
