@@ -128,7 +128,7 @@ namespace ValreLia.WebServer
 				_responseHeaders = new WebHeaderCollection();
 				// Every write appends to this file, so the body grows in the order ASP.NET sends
 				// it; the file name is passed on with the response.
-				_bodyTempFileName = System.IO.Path.GetTempFileName();
+				_bodyTempFileName = Path.GetTempFileName();
 
 				// Splits off path info at the first slash after a dotted name that is not a folder,
 				// so "/a.aspx/extra/more" gives file path "/a.aspx" and path info "/extra/more";
@@ -162,7 +162,7 @@ namespace ValreLia.WebServer
 			/// </summary>
 			public override string MapPath(string virtualPath)
 			{
-				return System.IO.Path.Combine(HostingEnvironment.ApplicationPhysicalPath, VirtualPathUtility.ToAppRelative(virtualPath).TrimStart('~', '/').Replace("/", "\\"));
+				return Path.Combine(HostingEnvironment.ApplicationPhysicalPath, VirtualPathUtility.ToAppRelative(virtualPath).TrimStart('~', '/').Replace("/", "\\"));
 			}
 
 			/// <summary>
@@ -170,7 +170,7 @@ namespace ValreLia.WebServer
 			/// </summary>
 			private void CopyFrom(Stream source, long offset, long length)
 			{
-				using (var stream = new FileStream(_bodyTempFileName, System.IO.FileMode.Append))
+				using (var stream = new FileStream(_bodyTempFileName, FileMode.Append))
 				{
 					byte[] buffer = new byte[1024];
 					source.Position = offset;
