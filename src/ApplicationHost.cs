@@ -75,7 +75,7 @@ namespace ValreLia.WebServer
 			// relative links inside its default page resolve under the folder.
 			if (Directory.Exists(requestPath) && !request.AbsolutePath.EndsWith("/"))
 			{
-				var response = new HttpResponse(new Version(1, 0), HttpStatusCode.Found, HttpStatusCode.Found.ToString(), null, false);
+				var response = new HttpResponse(HttpVersion.Version10, HttpStatusCode.Found, HttpStatusCode.Found.ToString(), null, false);
 				response.Headers[HttpResponseHeader.Location] = request.AbsolutePath + "/";
 				return response;
 			}
@@ -190,7 +190,7 @@ namespace ValreLia.WebServer
 			{
 				// Only the status and headers are set here; the body is taken from the temporary
 				// file.
-				var response = new HttpResponse(new Version(1, 0), (HttpStatusCode)_statusCode, _statusDescription, _bodyTempFileName, true);
+				var response = new HttpResponse(HttpVersion.Version10, (HttpStatusCode)_statusCode, _statusDescription, _bodyTempFileName, true);
 				foreach (var name in _responseHeaders.AllKeys)
 					response.Headers[name] = _responseHeaders[name];
 				return response;

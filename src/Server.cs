@@ -75,7 +75,7 @@ namespace ValreLia.WebServer
 				}
 				catch (ProtocolViolationException)
 				{
-					response = new HttpResponse(new Version(1, 0), HttpStatusCode.BadRequest, "Bad Request", null, false);
+					response = new HttpResponse(HttpVersion.Version10, HttpStatusCode.BadRequest, "Bad Request", null, false);
 				}
 				using (var stream = new NetworkStream(socket))
 					response.WriteTo(stream);
